@@ -36,6 +36,32 @@ namespace LorsaVia
 
         public Agent(Config c) { Cfg = c; }
 
+        // ---------- ativação ----------
+        public static async Task<Config> Activate(string code)
+        {
+            var server = Environment.GetEnvironmentVariable("LORSAVIA_SERVER");
+            if (string.IsNullOrEmpty(server)) server = App.PROD;
+            Dictionary<string, object> r;
+            try
+            {
+                using (var h = new HttpClient { Timeout = TimeSpan.FromSeconds(60) })
+                {
+                    var body = new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "code", code } });
+                    var resp = await h.PostAsync(server.TrimEnd('/') + "/api/agent/activate", new StringContent(body, Encoding.UTF8, "application/json"));
+                    r = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(await resp.Content.ReadAsStringAsync());
+                }
+            }
+            catch (Exception e) { throw new Exception("Não consegui falar com o servidor: " + Friendly(e)); }
+            if (!r.ContainsKey("token")) throw new Exception(r.ContainsKey("error") ? Convert.ToString(r["error"]) : "O servidor não aceitou o código.");
+            return new Config
+            {
+                Server = server,
+                Token = Convert.ToString(r["token"]),
+                Location = Convert.ToString(r["location"]),
+                InstallId = Config.NewId()
+            };
+        }
+
         // ---------- ciclo ----------
         public void Start()
         {
@@ -225,6 +251,46 @@ namespace LorsaVia
 
         // ---------- fila ----------
         public event Action<string, string> PrintError;
+
+        private async Task Work()
+        {
+            if (!Connected) return;
+            var job = await Api(HttpMethod.Get, "/api/agent/next", null);
+            if (!job.ContainsKey("id")) return;
+            var code = Convert.ToString(job["code"]);
+            busy = true;
+            try
+            {
+                string err = null;
+                var tmp = Path.Combine(Path.GetTempPath(), "LorsaVia-" + Guid.NewGuid().ToString("N") + ".pdf");
+                try
+                {
+                    var printer = Convert.ToString(job["printer"]);
+                    var resp = await http.GetAsync(Url(Convert.ToString(job["file"])));
+                    if (!resp.IsSuccessStatusCode) throw new Exception("não consegui baixar o arquivo do pedido (servidor respondeu " + (int)resp.StatusCode + ")");
+                    File.WriteAllBytes(tmp, await resp.Content.ReadAsByteArrayAsync());
+                    PrintFile(tmp, printer, Convert.ToBoolean(job["color"]), Convert.ToBoolean(job["duplex"]), Convert.ToBoolean(job["landscape"]), Convert.ToString(job["paper"]));
+                    PrintedToday++;
+                    App.Log("Pedido " + code + " impresso na " + printer + ".");
+                }
+                catch (Exception e)
+                {
+                    err = Friendly(e);
+                    App.Log("Erro ao imprimir o pedido " + code + ": " + err);
+                    var h = PrintError;
+                    if (h != null) h(code, err);
+                }
+                finally { try { File.Delete(tmp); } catch { } }
+                var res = new Dictionary<string, object> { { "id", job["id"] }, { "ok", err == null } };
+                if (err != null) res["error"] = err;
+                await Api(HttpMethod.Post, "/api/agent/result", res);
+            }
+            finally
+            {
+                busy = false;
+                Notify();
+            }
+        }
 
         private void PrintFile(string file, string printer, bool color, bool duplex, bool landscape, string paper)
         {

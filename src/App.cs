@@ -9,7 +9,7 @@ using System.Text;
 
 namespace LorsaVia {
 static class App {
-    public const string VERSION = "2.6.1";
+    public const string Version = "2.6.1";
     public const string PROD = "https://www.printsolutions.example/lorsavia";
     /// <summary>
     /// IsLocal matches a server against these exactly, ignoring case only.

@@ -139,7 +139,9 @@ namespace LorsaVia
             using (var s = new System.Management.ManagementObjectSearcher(
                 "SELECT Name, PortName, WorkOffline, DetectedErrorState, PrinterStatus FROM Win32_Printer"))
             {
-                foreach (System.Management.ManagementObject o in s.Get())
+                using (var all = s.Get())
+                foreach (System.Management.ManagementObject o in all)
+                using (o)
                 {
                     var name = Convert.ToString(o["Name"]);
                     if (string.IsNullOrEmpty(name)) continue;
@@ -366,6 +368,7 @@ namespace LorsaVia
                 if (bytes.Length < 100000 || bytes[0] != 'M' || bytes[1] != 'Z') throw new Exception("arquivo de atualização inválido");
                 var setup = Path.Combine(Path.GetTempPath(), "LorsaVia-Instalador-" + ver + ".exe");
                 File.WriteAllBytes(setup, bytes);
+                if (!SignedBySamePublisher(setup)) throw new Exception("o instalador não tem a assinatura digital do LorsaVia");
                 Process.Start(new ProcessStartInfo(setup, "/S /atualizacao") { UseShellExecute = true });
                 var h = ExitRequested;
                 if (h != null) h();
@@ -378,5 +381,43 @@ namespace LorsaVia
         }
 
         public event Action ExitRequested;
+
+        // Authenticode: a assinatura do instalador tem de ser válida no Windows e do mesmo editor que assinou este programa.
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        private struct WinTrustFileInfo { public int cbStruct; public string pcwszFilePath; public IntPtr hFile, pgKnownSubject; }
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        private struct WinTrustData
+        {
+            public int cbStruct; public IntPtr pPolicyCallbackData, pSIPClientData;
+            public int dwUIChoice, fdwRevocationChecks, dwUnionChoice; public IntPtr pFile;
+            public int dwStateAction; public IntPtr hWVTStateData; public string pwszURLReference;
+            public int dwProvFlags, dwUIContext; public IntPtr pSignatureSettings;
+        }
+
+        [System.Runtime.InteropServices.DllImport("wintrust.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WinTrustData data);
+
+        private static bool SignedBySamePublisher(string file)
+        {
+            var info = new WinTrustFileInfo { cbStruct = System.Runtime.InteropServices.Marshal.SizeOf(typeof(WinTrustFileInfo)), pcwszFilePath = file };
+            IntPtr pInfo = System.Runtime.InteropServices.Marshal.AllocHGlobal(info.cbStruct);
+            try
+            {
+                System.Runtime.InteropServices.Marshal.StructureToPtr(info, pInfo, false);
+                // WTD_UI_NONE = 2, WTD_CHOICE_FILE = 1; a GUID é WINTRUST_ACTION_GENERIC_VERIFY_V2
+                var data = new WinTrustData { cbStruct = System.Runtime.InteropServices.Marshal.SizeOf(typeof(WinTrustData)), dwUIChoice = 2, dwUnionChoice = 1, pFile = pInfo };
+                var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+                if (WinVerifyTrust(IntPtr.Zero, ref action, ref data) != 0) return false;
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.DestroyStructure(pInfo, typeof(WinTrustFileInfo));
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(pInfo);
+            }
+            var mine = new System.Security.Cryptography.X509Certificates.X509Certificate2(System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(System.Windows.Forms.Application.ExecutablePath));
+            var theirs = new System.Security.Cryptography.X509Certificates.X509Certificate2(System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(file));
+            return mine.Subject == theirs.Subject;
+        }
     }
 }

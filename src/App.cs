@@ -55,7 +55,7 @@ static class App {
     public static Image Logo() {
         // The image is copied into a new Bitmap because the stream is closed when the using block
         // ends.
-        try { using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo96.png")) return new Bitmap(Image.FromStream(s)); }
+        try { using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo96.png")) using (Image i = Image.FromStream(s)) return new Bitmap(i); }
         catch { return BaseIcon(48).ToBitmap(); }
     }
 

@@ -21,8 +21,9 @@ class Config {
             if (d.ContainsKey("keepAwake") && d["keepAwake"] is bool) c.KeepAwake = (bool)d["keepAwake"];
             // Without both server and token the settings count as absent.
             if (String.IsNullOrEmpty(c.Server) || String.IsNullOrEmpty(c.Token)) return null;
-            // An older file lacking an install id gets one generated and written back on load.
-            if (String.IsNullOrEmpty(c.InstallId)) { c.InstallId = NewId(); c.Save(); }
+            // An older file lacking an install id gets one generated and written back on load; a
+            // failed write keeps the loaded settings.
+            if (String.IsNullOrEmpty(c.InstallId)) { c.InstallId = NewId(); try { c.Save(); } catch { } }
             return c;
         } catch { return null; }
     }

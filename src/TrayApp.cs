@@ -127,7 +127,7 @@ namespace LorsaVia {
       ClientSize = new Size(560, 600);
       BackColor = Color.White;
       Font = UI.F(9.5f);
-      Controls.Add(UI.Header("Programa da gráfica · versão 2.6.1"));
+      Controls.Add(UI.Header("Programa da gráfica · versão " + App.Version));
 
       status = new Label { Left = 20, Top = 78, Width = 520, Height = 30, Font = UI.F(13, FontStyle.Bold) };
       info = new Label { Left = 20, Top = 110, Width = 520, Height = 64, ForeColor = App.Muted };

@@ -440,10 +440,8 @@ namespace LorsaVia {
 
     [STAThread]
     static int Main(string[] args) {
-      // 3072 and 12288 are the numeric values of TLS 1.2 and TLS 1.3, cast because the 4.5 enum
-      // has no TLS 1.3 member; if the runtime rejects the combination, the catch falls back to TLS
-      // 1.2 alone.
-      try { System.Net.ServicePointManager.SecurityProtocol = (System.Net.SecurityProtocolType)(3072 | 12288); } catch { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; }
+      // If the runtime rejects TLS 1.3, the catch falls back to TLS 1.2 alone.
+      try { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls13; } catch { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; }
       if (args.Contains("--autoteste")) return SelfTest(args);
       bool created;
       // Only the first instance owns the mutex; a second launch signals the shared event below and

@@ -73,7 +73,7 @@ namespace LorsaVia {
       var link = new LinkLabel { Left = 24, Top = 322, AutoSize = true, Text = "Abrir o painel da gráfica", LinkColor = Color.FromArgb(150, 110, 30) };
       link.LinkClicked += (s, e) => App.OpenUrl("https://painel-grafica.example/lorsavia/painel");
 
-      Controls.AddRange(new Control[] { txt, (Control)code, go, msg, link });
+      Controls.AddRange(new Control[] { txt, code, go, msg, link });
       AcceptButton = go;
 
       // Inputs stay disabled while the request runs, to stop a second activation with the same
@@ -235,7 +235,7 @@ namespace LorsaVia {
       // before any form exists; reading Handle forces that handle to be created now.
       ui = new Control();
       ui.CreateControl();
-      var _h = ui.Handle;
+      _ = ui.Handle;
       icGray = Dot(Color.FromArgb(150, 150, 150));
       icGreen = Dot(Color.FromArgb(46, 184, 92));
       icRed = Dot(Color.FromArgb(220, 60, 50));
@@ -447,10 +447,9 @@ namespace LorsaVia {
       // Only the first instance owns the mutex; a second launch signals the shared event below and
       // exits, so the running copy opens its status window instead of starting a second agent.
       using (var mutex = new System.Threading.Mutex(true, @"Local\LorsaVia-Agente-v2", out created)) {
-        bool ev;
         // AutoReset means each Set wakes the watcher exactly once, so every extra launch produces
         // one ShowStatus call.
-        var show = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, @"Local\LorsaVia-Mostrar", out ev);
+        var show = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, @"Local\LorsaVia-Mostrar", out _);
         if (!created) {
           show.Set();
           return 0;

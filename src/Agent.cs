@@ -296,7 +296,7 @@ namespace LorsaVia
 
         private void PrintFile(string file, string printer, bool color, bool duplex, bool landscape, string paper)
         {
-            if (!App.IsWindows) { System.Threading.Thread.Sleep(1000); return; }
+            if (!App.IsWindows) { Thread.Sleep(1000); return; }
             EnsureSumatra();
             string ps = paper == "A3" ? "paper=A3" : paper == "carta" ? "paper=letter" : paper == "oficio" ? null : "paper=A4";
             var parts = new List<string> { "fit", color ? "color" : "monochrome", duplex ? (landscape ? "duplexshort" : "duplexlong") : "simplex" };
@@ -323,25 +323,25 @@ namespace LorsaVia
             lock (sumLock)
             {
                 if (File.Exists(App.Sumatra)) return;
-                var tool = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "SumatraPDF.exe");
-                System.IO.Directory.CreateDirectory(App.DataDir);
-                if (System.IO.File.Exists(tool)) { System.IO.File.Copy(tool, App.Sumatra, true); return; }
+                var tool = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "SumatraPDF.exe");
+                Directory.CreateDirectory(App.DataDir);
+                if (File.Exists(tool)) { File.Copy(tool, App.Sumatra, true); return; }
                 App.Log("Baixando o SumatraPDF (programa gratuito usado para imprimir)...");
                 string lastErr = string.Empty;
                 foreach (var v in new[] { "3.6.1", "3.5.2" })
                 {
                     try
                     {
-                        var zip = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lorsavia-sumatra.zip");
-                        var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lorsavia-sumatra");
+                        var zip = Path.Combine(Path.GetTempPath(), "lorsavia-sumatra.zip");
+                        var dir = Path.Combine(Path.GetTempPath(), "lorsavia-sumatra");
                         using (var wc = new System.Net.WebClient())
                             wc.DownloadFile("https://www.sumatrapdfreader.org/dl/rel/" + v + "/SumatraPDF-" + v + "-64.zip", zip);
-                        if (System.IO.Directory.Exists(dir)) System.IO.Directory.Delete(dir, true);
+                        if (Directory.Exists(dir)) Directory.Delete(dir, true);
                         System.IO.Compression.ZipFile.ExtractToDirectory(zip, dir);
-                        var found = System.IO.Directory.GetFiles(dir, "SumatraPDF*.exe").FirstOrDefault();
+                        var found = Directory.GetFiles(dir, "SumatraPDF*.exe").FirstOrDefault();
                         if (found == null) throw new Exception("arquivo baixado sem o programa");
-                        System.IO.File.Copy(found, App.Sumatra, true);
-                        try { System.IO.File.Delete(zip); System.IO.Directory.Delete(dir, true); } catch { }
+                        File.Copy(found, App.Sumatra, true);
+                        try { File.Delete(zip); Directory.Delete(dir, true); } catch { }
                         App.Log("SumatraPDF instalado.");
                         return;
                     }

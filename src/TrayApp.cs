@@ -446,10 +446,10 @@ namespace LorsaVia {
       bool created;
       // Only the first instance owns the mutex; a second launch signals the shared event below and
       // exits, so the running copy opens its status window instead of starting a second agent.
-      using (var mutex = new System.Threading.Mutex(true, @"Local\LorsaVia-Agente-v2", out created)) {
+      using (var mutex = new Mutex(true, @"Local\LorsaVia-Agente-v2", out created)) {
         // AutoReset means each Set wakes the watcher exactly once, so every extra launch produces
         // one ShowStatus call.
-        var show = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, @"Local\LorsaVia-Mostrar", out _);
+        var show = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\LorsaVia-Mostrar", out _);
         if (!created) {
           show.Set();
           return 0;
@@ -465,7 +465,7 @@ namespace LorsaVia {
         // The watcher blocks on a background thread and hands off to the UI thread through the
         // tray's hidden control, because forms must only be touched from the thread that created
         // them.
-        var watcher = new System.Threading.Thread(() => {
+        var watcher = new Thread(() => {
           while (true) {
             show.WaitOne();
             try { tray.ShowStatusFromOtherThread(); } catch { }
@@ -487,8 +487,8 @@ namespace LorsaVia {
         if (rest.Length >= 2 && rest[0].StartsWith("http")) {
           var server = rest[0];
           var code = rest[1];
-          using (var http = new System.Net.Http.HttpClient()) {
-            var resp = http.PostAsync(server + "/api/agent/activate", new System.Net.Http.StringContent("{\"code\":\"" + code + "\"}", System.Text.Encoding.UTF8, "application/json")).Result;
+          using (var http = new HttpClient()) {
+            var resp = http.PostAsync(server + "/api/agent/activate", new StringContent("{\"code\":\"" + code + "\"}", System.Text.Encoding.UTF8, "application/json")).Result;
             var json = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(resp.Content.ReadAsStringAsync().Result);
             // A response without "token" is a failure; the code then expects an "error" key in it.
             if (!json.ContainsKey("token")) {
@@ -521,7 +521,7 @@ namespace LorsaVia {
         // An optional third argument gives the wait in seconds, for example "30" waits 30000 ms;
         // without it the wait is 12 s. Exit codes: 0 connected, 1 activation or config missing, 2
         // not connected, 3 exception.
-        System.Threading.Thread.Sleep(rest.Length >= 3 ? int.Parse(rest[2]) * 1000 : 12000);
+        Thread.Sleep(rest.Length >= 3 ? int.Parse(rest[2]) * 1000 : 12000);
         Console.WriteLine("conectado=" + a.Connected + " impressoras=" + a.Printers.Count + " impressos=" + a.PrintedToday);
         a.Stop();
         return a.Connected ? 0 : 2;

@@ -17,7 +17,7 @@ namespace LorsaVia
         public bool Connected;
         public bool KeyRefused;
         public string LastError = string.Empty;
-        public int PrintedToday;
+        public int PrintedSinceStart;
         public List<PrinterInfo> Printers = new List<PrinterInfo>();
 
         private HttpClient http;
@@ -272,7 +272,7 @@ namespace LorsaVia
                     if (!resp.IsSuccessStatusCode) throw new Exception("não consegui baixar o arquivo do pedido (servidor respondeu " + (int)resp.StatusCode + ")");
                     File.WriteAllBytes(tmp, await resp.Content.ReadAsByteArrayAsync());
                     PrintFile(tmp, printer, Convert.ToBoolean(job["color"]), Convert.ToBoolean(job["duplex"]), Convert.ToBoolean(job["landscape"]), Convert.ToString(job["paper"]));
-                    PrintedToday++;
+                    PrintedSinceStart++;
                     App.Log("Pedido " + code + " impresso na " + printer + ".");
                 }
                 catch (Exception e)

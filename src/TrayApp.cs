@@ -193,7 +193,7 @@ namespace LorsaVia {
         status.Text = "● Sem conexão: " + a.LastError;
         status.ForeColor = App.Err;
       }
-      info.Text = "Ponto: " + (string.IsNullOrEmpty(c.Location) ? "—" : c.Location) + "\nComputador: " + Environment.MachineName + "\nServidor: " + (App.IsLocal(c.Server) ? "TESTE neste computador (" + c.Server + ")" : c.Server) + (a.PrintedToday > 0 ? "\nImpressos desde que o programa abriu: " + a.PrintedToday : "");
+      info.Text = "Ponto: " + (string.IsNullOrEmpty(c.Location) ? "—" : c.Location) + "\nComputador: " + Environment.MachineName + "\nServidor: " + (App.IsLocal(c.Server) ? "TESTE neste computador (" + c.Server + ")" : c.Server) + (a.PrintedSinceStart > 0 ? "\nImpressos desde que o programa abriu: " + a.PrintedSinceStart : "");
       printers.BeginUpdate();
       printers.Items.Clear();
       foreach (var p in a.Printers) {
@@ -522,7 +522,7 @@ namespace LorsaVia {
         // without it the wait is 12 s. Exit codes: 0 connected, 1 activation or config missing, 2
         // not connected, 3 exception.
         Thread.Sleep(rest.Length >= 3 ? int.Parse(rest[2]) * 1000 : 12000);
-        Console.WriteLine("conectado=" + a.Connected + " impressoras=" + a.Printers.Count + " impressos=" + a.PrintedToday);
+        Console.WriteLine("conectado=" + a.Connected + " impressoras=" + a.Printers.Count + " impressos=" + a.PrintedSinceStart);
         a.Stop();
         return a.Connected ? 0 : 2;
       }

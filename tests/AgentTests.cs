@@ -72,7 +72,7 @@ namespace LorsaVia.Tests {
         StandIn.Wait(() => (string)Order(s, id)["state"] == "impresso");
         a.Stop();
         Assert.Equal("impresso", Order(s, id)["state"]);
-        Assert.Equal(1, a.PrintedToday);
+        Assert.Equal(1, a.PrintedSinceStart);
       }
     }
 
@@ -88,7 +88,7 @@ namespace LorsaVia.Tests {
         a.Stop();
         Assert.Equal("B2", failed);
         Assert.False(string.IsNullOrEmpty((string)Order(s, id)["error"]));
-        Assert.Equal(0, a.PrintedToday);
+        Assert.Equal(0, a.PrintedSinceStart);
       }
     }
   }

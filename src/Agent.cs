@@ -11,7 +11,7 @@ using System.Web.Script.Serialization;
 
 namespace LorsaVia
 {
-    internal partial class Agent
+    internal class Agent
     {
         public Config Cfg;
         public bool Connected;

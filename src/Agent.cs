@@ -415,9 +415,9 @@ namespace LorsaVia
                 System.Runtime.InteropServices.Marshal.DestroyStructure(pInfo, typeof(WinTrustFileInfo));
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(pInfo);
             }
-            var mine = new System.Security.Cryptography.X509Certificates.X509Certificate2(System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(System.Windows.Forms.Application.ExecutablePath));
-            var theirs = new System.Security.Cryptography.X509Certificates.X509Certificate2(System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(file));
-            return mine.Subject == theirs.Subject;
+            using (var mine = System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(System.Windows.Forms.Application.ExecutablePath))
+            using (var theirs = System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(file))
+                return mine.Subject == theirs.Subject;
         }
     }
 }
